@@ -1,0 +1,54 @@
+namespace mideVex.Zalvinor.Transfer.ClientService
+{
+    partial class ProjectInstaller
+    {
+        /// <summary>
+        /// Required designer variable.
+        /// </summary>
+        private System.ComponentModel.IContainer components = null;
+
+        /// <summary>
+        /// Clean up any resources being used.
+        /// </summary>
+        /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        #region Component Designer generated code
+
+        /// <summary>
+        /// Required method for Designer support - do not modify
+        /// the contents of this method with the code editor.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            this.serviceProcessInstaller = new System.ServiceProcess.ServiceProcessInstaller();
+            this.serviceInstaller = new System.ServiceProcess.ServiceInstaller();
+
+            this.serviceProcessInstaller.Account = System.ServiceProcess.ServiceAccount.LocalSystem;
+            this.serviceProcessInstaller.Password = null;
+            this.serviceProcessInstaller.Username = null;
+
+            this.serviceInstaller.Description = "Provides the core functionality of ZALVINOR Transfer. The client GUI is a control frontend to this service.";
+            this.serviceInstaller.DisplayName = "ZALVINOR Transfer Client Service";
+            this.serviceInstaller.ServiceName = "ZalvinorTransferClientService";
+
+            this.Installers.AddRange(new System.Configuration.Install.Installer[]
+                                         {
+                                             this.serviceProcessInstaller,
+                                             this.serviceInstaller
+                                         });
+        }
+
+        private System.ServiceProcess.ServiceProcessInstaller serviceProcessInstaller;
+        private System.ServiceProcess.ServiceInstaller serviceInstaller;
+
+        #endregion // Component Designer generated code
+    }
+}

@@ -1,0 +1,25 @@
+namespace mideVex.Zalvinor.Transfer.ClientShared.Data.ConfigurationV2
+{
+    using mideVex.Zalvinor.Transfer.ClientShared;
+    using System.ComponentModel;
+    using System.ComponentModel.DataAnnotations;
+
+    /// <summary>
+    /// The Description text is the label shown for each value; renaming a member changes its
+    /// serialized name.
+    /// </summary>
+    public enum ConnectorType
+    {
+        [Description("Download")]
+        Download,
+
+        [Description("Upload automatic")]
+        UploadAutomatic,
+
+        [Description("Upload manual")]
+        UploadManual,
+
+        [Description("Upload attachment")]
+        UploadAttachment
+    }
+}

@@ -1,0 +1,13 @@
+namespace mideVex.Zalvinor.Transfer.ClientShared.Data
+{
+    /// <summary>
+    /// Overall state that the service reports to the client through UpdateStatus.
+    /// </summary>
+    public enum ZalvinorStatus
+    {
+        Ok,
+        Error,
+        Working,
+        Configuration,
+    }
+}
