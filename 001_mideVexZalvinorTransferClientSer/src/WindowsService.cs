@@ -10,6 +10,7 @@ using System.Threading;
 using System.Reflection;
 using System.Threading.Tasks;
 using mideVex.Zalvinor.Transfer.Shared;
+using Util = mideVex.Zalvinor.Transfer.ClientShared.Util;
 
 namespace mideVex.Zalvinor.Transfer.ClientService
 {

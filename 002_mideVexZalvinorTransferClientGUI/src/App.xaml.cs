@@ -12,7 +12,6 @@ using mideVex.Zalvinor.Transfer.ClientGUI.ViewModel;
 using mideVex.Zalvinor.Transfer.ClientShared.Communication.StatusManager;
 using mideVex.Zalvinor.Transfer.ClientShared.Data;
 using System.Windows.Resources;
-using mideVex.Zalvinor.Transfer.Shared.Versioning;
 using Microsoft.Win32;
 using Hardcodet.Wpf.TaskbarNotification.Interop;
 using System.ServiceProcess;

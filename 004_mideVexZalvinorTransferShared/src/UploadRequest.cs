@@ -33,6 +33,12 @@ namespace mideVex.Zalvinor.Transfer.Shared
         [EnumMember]
         Manual,
         [EnumMember]
-        Attachment
+        Attachment,
+        [EnumMember]
+        PurchaseOrder,
+        [EnumMember]
+        Shipment,
+        [EnumMember]
+        TaxInvoice
     }
 }

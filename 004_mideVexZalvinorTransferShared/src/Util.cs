@@ -6,7 +6,7 @@ namespace mideVex.Zalvinor.Transfer.Shared
 {
     public static class Util
     {
-        public static SecureString ToSecureString(char[] text)
+        public static SecureString ToSecureString(this char[] text)
         {
             if (text == null)
             {
@@ -31,7 +31,7 @@ namespace mideVex.Zalvinor.Transfer.Shared
             return result;
         }
 
-        public static char[] GetChars(SecureString secure)
+        public static char[] GetChars(this SecureString secure)
         {
             if (secure == null)
             {

@@ -10,6 +10,7 @@ using System.Linq;
 using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
+using Util = mideVex.Zalvinor.Transfer.ClientShared.Util;
 
 namespace mideVex.Zalvinor.Transfer.ClientService.Modules
 {

@@ -9,5 +9,13 @@ namespace mideVex.Zalvinor.Transfer.ClientShared.Data
         Error,
         Working,
         Configuration,
+
+        // Names the callers use for the same four states.
+        OK = Ok,
+        Normal = Ok,
+        Unspecified = Ok,
+        SoftError = Error,
+        Attention = Error,
+        Configuring = Configuration,
     }
 }

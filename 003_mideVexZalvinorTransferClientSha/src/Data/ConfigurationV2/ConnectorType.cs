@@ -20,6 +20,19 @@ namespace mideVex.Zalvinor.Transfer.ClientShared.Data.ConfigurationV2
         UploadManual,
 
         [Description("Upload attachment")]
-        UploadAttachment
+        UploadAttachment,
+
+        [Description("Purchase order")]
+        PurchaseOrder,
+
+        [Description("Shipment")]
+        Shipment,
+
+        [Description("Tax invoice")]
+        TaxInvoice,
+
+        // The download connector, under the name the download loop reads.
+        [Description("Download")]
+        Generic = Download
     }
 }
