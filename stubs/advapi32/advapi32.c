@@ -3,14 +3,31 @@
  * This machine has no SCM, so exactly the calls the service makes (SetServiceStatus in
  * WindowsService, OpenSCManager/OpenService/ChangeServiceConfig/CloseServiceHandle in
  * ServiceHelper) are answered here: handles are handed out and every call succeeds without
- * changing anything. Mono resolves "advapi32.dll" to libadvapi32.so beside the executable.
+ * changing anything, except that a service reporting SERVICE_STOPPED has its process ended, as
+ * the SCM ends a service process whose service stopped (mono-service itself only stops on a
+ * signal). Mono resolves "advapi32.dll" to libadvapi32.so beside the executable.
  */
 #include <stdint.h>
+#include <unistd.h>
+
+/* Layout of WindowsService's ServiceStatus struct as it is marshalled. */
+struct service_status
+{
+    int64_t service_type;
+    int32_t current_state;
+};
+
+#define SERVICE_STOPPED 1
 
 static int handle_count = 0;
 
-int SetServiceStatus(void *handle, void *status)
+int SetServiceStatus(void *handle, struct service_status *status)
 {
+    if (status->current_state == SERVICE_STOPPED)
+    {
+        _exit(0);
+    }
+
     return 1;
 }
 
