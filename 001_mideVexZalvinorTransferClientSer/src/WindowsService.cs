@@ -152,6 +152,7 @@ namespace mideVex.Zalvinor.Transfer.ClientService
 
                 // this sets the web interface to the permissions of the API key. It does not change the API key's permissions
                 StateManager.TenantPermissionsChanged += new TenantPermissionsChangedDelegate(InternalCommunicationServer.OnTenantPermissionsChanged);
+                ExternalCommunicationManager.VersionInformationUpdated += InternalCommunicationServer.OnVersionInformationUpdated;
 
                 // The host serves every call with this one InternalCommunicationServer instance.
                 serviceHost = new ServiceHost(InternalCommunicationServer);

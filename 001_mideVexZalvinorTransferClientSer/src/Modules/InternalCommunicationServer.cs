@@ -344,6 +344,14 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
             ForEachClient(forOne);
         }
 
+        /// <summary>
+        /// Pushes a new version check result to every connected client.
+        /// </summary>
+        internal void OnVersionInformationUpdated(VersionCheckResult versionCheckResult)
+        {
+            ForEachClient(clientEntry => clientEntry.Value.UpdateVersionInfo(versionCheckResult));
+        }
+
         // Update my own status based on status of various subordinate components
         private void UpdateStatus()
         {
