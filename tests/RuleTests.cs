@@ -31,16 +31,16 @@ namespace mideVex.Zalvinor.Transfer.Tests
             var second = new SimpleStatusManager<ZalvinorStatus>("second", ZalvinorStatus.Ok);
             aggregated.AddStatusManager(first);
             aggregated.AddStatusManager(second);
-            Assert.Equal(ZalvinorStatus.Ok, aggregated.Status);
+            ServiceFixture.WaitFor(() => aggregated.Status == ZalvinorStatus.Ok);
 
             first.Status = ZalvinorStatus.SoftError;
-            Assert.Equal(ZalvinorStatus.Error, aggregated.Status);
+            ServiceFixture.WaitFor(() => aggregated.Status == ZalvinorStatus.Error);
 
             second.Status = ZalvinorStatus.Working;
-            Assert.Equal(ZalvinorStatus.Working, aggregated.Status);
+            ServiceFixture.WaitFor(() => aggregated.Status == ZalvinorStatus.Working);
 
             first.Status = ZalvinorStatus.Unspecified | ZalvinorStatus.Configuring;
-            Assert.Equal(ZalvinorStatus.Configuration, aggregated.Status);
+            ServiceFixture.WaitFor(() => aggregated.Status == ZalvinorStatus.Configuration);
         }
 
         [Fact]

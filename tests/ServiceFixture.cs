@@ -117,7 +117,8 @@ namespace mideVex.Zalvinor.Transfer.Tests
         public void SetConfiguration(bool activated, Action<ConfigurationModel> adjust, params ConnectorConfigurationModel[] connectors)
         {
             Assert.True(Authenticate(Password));
-            var configuration = new ConfigurationModel { Activated = activated };
+            // The tray sends back the permissions it read, as the service replaces the whole model.
+            var configuration = new ConfigurationModel { Activated = activated, TenantPermissions = Configure(p => p.GetConfiguration(ClientId)).TenantPermissions };
             var all = new List<ConnectorConfigurationModel> { new ConnectorConfigurationModel { Type = ConnectorType.Generic, Path = DownloadFolder } };
             all.AddRange(connectors);
             configuration.ConnectorConfiguration = all;

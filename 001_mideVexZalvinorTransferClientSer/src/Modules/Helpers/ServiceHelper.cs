@@ -45,7 +45,7 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules.Helpers
 
             try
             {
-                IntPtr service = OpenService(scManager, serviceController.ServiceName, SERVICE_QUERY_CONFIG | SERVICE_CHANGE_CONFIG);
+                IntPtr service = OpenService(scManager, GetServiceName(serviceController), SERVICE_QUERY_CONFIG | SERVICE_CHANGE_CONFIG);
                 if (service == IntPtr.Zero)
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -66,6 +66,20 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules.Helpers
             finally
             {
                 CloseServiceHandle(scManager);
+            }
+        }
+
+        private static string GetServiceName(ServiceController serviceController)
+        {
+            try
+            {
+                return serviceController.ServiceName;
+            }
+            catch (NotImplementedException)
+            {
+                // Mono's ServiceController does not look names up; it keeps the given one in _name.
+                var field = typeof(ServiceController).GetField("_name", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                return (string)field.GetValue(serviceController);
             }
         }
     }
