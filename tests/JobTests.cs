@@ -77,9 +77,12 @@ namespace mideVex.Zalvinor.Transfer.Tests
             var taxInvoices = CreateFolder("tax");
             var archive = CreateFolder("archive");
             WriteOldFile(Path.Combine(purchaseOrders, "order.xml"), 10);
+            WriteOldFile(Path.Combine(purchaseOrders, "ordre_æøå.xml"), 10);
             WriteOldFile(Path.Combine(shipments, "shipment.xml"), 10);
             WriteOldFile(Path.Combine(taxInvoices, "invoice.xml"), 10);
             WriteOldFile(Path.Combine(taxInvoices, "large.xml"), 2048);
+            // UploadDelay in the tests' App.config is not a number, so the 5-second default holds it back.
+            File.WriteAllBytes(Path.Combine(shipments, "fresh.xml"), new byte[10]);
             service.SetConfiguration(false, null,
                 new ConnectorConfigurationModel { Type = ConnectorType.PurchaseOrder, Path = purchaseOrders, UseArchive = true, ArchivePath = archive },
                 new ConnectorConfigurationModel { Type = ConnectorType.Shipment, Path = shipments },
@@ -90,11 +93,14 @@ namespace mideVex.Zalvinor.Transfer.Tests
             ServiceFixture.WaitForTransfers();
 
             Assert.True(File.Exists(service.Uploaded("PurchaseOrder", "order.xml")));
+            Assert.True(File.Exists(service.Uploaded("PurchaseOrder", Uri.EscapeDataString("ordre_æøå.xml"))));
             Assert.True(File.Exists(service.Uploaded("Shipment", "shipment.xml")));
             Assert.True(File.Exists(Path.Combine(archive, "order.xml")));
             Assert.False(File.Exists(Path.Combine(shipments, "shipment.xml")));
             Assert.True(File.Exists(Path.Combine(taxInvoices, "large.xml")));
             Assert.False(File.Exists(service.Uploaded("TaxInvoice", "large.xml")));
+            Assert.True(File.Exists(Path.Combine(shipments, "fresh.xml")));
+            Assert.False(File.Exists(service.Uploaded("Shipment", "fresh.xml")));
         }
 
         [Fact]

@@ -28,7 +28,7 @@ namespace mideVex.Zalvinor.Transfer.Tests
     {
         public const string AgreementId = "1000";
         public const string UserName = "tester";
-        public const string Password = "secret";
+        public const string Password = "hemmelig_æøå";
         public static readonly Guid ConnectorId = new Guid("0d5c3f1e-8a44-4b0e-9f1a-2b7c6d5e4f30");
 
         private readonly HttpListener backend;

@@ -17,13 +17,13 @@ namespace mideVex.Zalvinor.Transfer.ClientService
     [StructLayout(LayoutKind.Sequential)]
     public struct ServiceStatus
     {
-        public long dwServiceType;
+        public int dwServiceType;
         public ServiceState dwCurrentState;
-        public long dwControlsAccepted;
-        public long dwWin32ExitCode;
-        public long dwServiceSpecificExitCode;
-        public long dwCheckPoint;
-        public long dwWaitHint;
+        public int dwControlsAccepted;
+        public int dwWin32ExitCode;
+        public int dwServiceSpecificExitCode;
+        public int dwCheckPoint;
+        public int dwWaitHint;
     };
 
     public enum ServiceState
@@ -253,7 +253,11 @@ namespace mideVex.Zalvinor.Transfer.ClientService
 
             if (serviceHost != null)
             {
-                serviceHost.Close();
+                // A faulted host can only be aborted; Close would throw.
+                if (serviceHost.State == CommunicationState.Faulted)
+                    serviceHost.Abort();
+                else
+                    serviceHost.Close();
             }
 
             Log.ErrorLog.Info("ZALVINOR Transfer stopped");

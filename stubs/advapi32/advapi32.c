@@ -10,11 +10,11 @@
 #include <stdint.h>
 #include <unistd.h>
 
-/* Layout of WindowsService's ServiceStatus struct as it is marshalled. */
+/* The start of SERVICE_STATUS, whose fields are all 32-bit. */
 struct service_status
 {
-    int64_t service_type;
-    int32_t current_state;
+    uint32_t service_type;
+    uint32_t current_state;
 };
 
 #define SERVICE_STOPPED 1

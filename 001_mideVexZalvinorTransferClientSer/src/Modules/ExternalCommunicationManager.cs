@@ -127,6 +127,7 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
             else
             {
                 Log.ErrorLog.WarnFormat("Configuration: Unable to parse 'UploadDelay'='{0}' setting as a valid number. Using default of {1} seconds", uploadDelayStr, this.defaultUploadDelay);
+                this.uploadDelay = this.defaultUploadDelay;
             }
 
             var assyVersion = Assembly.GetExecutingAssembly().GetName().Version;
@@ -415,9 +416,9 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
                         }
                     }
 
-                    // Only one worker at a time. A worker that is still running picks up the new
-                    // items, because it loops until the queue is empty.
-                    if (uploadTask == null || uploadTask.Status != TaskStatus.Running)
+                    // Only one worker at a time. A worker that is still running or waiting to run
+                    // picks up the new items, because it loops until the queue is empty.
+                    if (uploadTask == null || uploadTask.IsCompleted)
                         uploadTask = Task.Run(() => UploadTaskProcedure());
 
                     return true;
@@ -676,7 +677,7 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
                     }
                     else
                     {
-                        if (downloadTask == null || downloadTask.Status != TaskStatus.Running)
+                        if (downloadTask == null || downloadTask.IsCompleted)
                             downloadTask = Task.Run(() => DownloadTaskProcedure());
 
                         return true;

@@ -138,7 +138,7 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
                     configurationLock.Id = clientId;
 
                     // Notify listeners, if any
-                    Task.Run(() => { if (configurationLockAcquired != null) configurationLockAcquired(clientId); });
+                    Task.Run(() => { var handler = configurationLockAcquired; if (handler != null) handler(clientId); });
 
                     // Update the overall system status
                     UpdateStatus();
@@ -160,7 +160,7 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
                     configurationLock.Id = null;
 
                     // Notify listeners, if any
-                    Task.Run(() => { if (configurationLockReleased != null) configurationLockReleased(clientId); });
+                    Task.Run(() => { var handler = configurationLockReleased; if (handler != null) handler(clientId); });
 
                     // Update the overall system status
                     UpdateStatus();

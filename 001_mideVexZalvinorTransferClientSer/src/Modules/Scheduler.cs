@@ -3,8 +3,8 @@
  * service state. The constructor subscribes to the configuration and authentication change events.
  * Each event stops the scheduler and, if the configuration is activated, starts it again, so the
  * trigger is rebuilt from the current settings. Start, Stop and the change handler share one lock,
- * so a restart cannot interleave with another start or stop. Dispose stops the scheduler and
- * unsubscribes from both events.
+ * so a restart cannot interleave with another start or stop. Dispose stops the scheduler,
+ * unsubscribes from both events and shuts the scheduler down, ending its threads.
  */
 using System;
 using mideVex.Zalvinor.Transfer.ClientShared.Communication.StatusManager;
@@ -128,6 +128,7 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
             Stop();
             WindowsService.StateManager.ConfigurationChanged -= OnAuthenticationOrConfigurationChanged;
             WindowsService.StateManager.AuthenticationChanged -= OnAuthenticationOrConfigurationChanged;
+            scheduler.Shutdown();
         }
     }
 }

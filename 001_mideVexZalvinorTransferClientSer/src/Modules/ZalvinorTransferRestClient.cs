@@ -456,12 +456,13 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
                 if (!string.IsNullOrEmpty(data))
                 {
                     webRequest.ContentType = "application/json";
-                    // The body is written as ASCII, one byte per character, which is why the
-                    // character count serves as the byte length.
-                    webRequest.ContentLength = data.Length;
+                    // The body is written as UTF-8 without a byte order mark, so the length is
+                    // its byte count, not its character count.
+                    var encoding = new UTF8Encoding(false);
+                    webRequest.ContentLength = encoding.GetByteCount(data);
 
                     using (var stream = webRequest.GetRequestStream())
-                    using (var requestWriter = new StreamWriter(stream, Encoding.ASCII))
+                    using (var requestWriter = new StreamWriter(stream, encoding))
                     {
                         requestWriter.Write(data);
                     }

@@ -27,6 +27,16 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules.Helpers
             return other != null && Path == other.Path && Section == other.Section && ArchiveFolder == other.ArchiveFolder;
         }
 
+        public override bool Equals(object obj)
+        {
+            return Equals(obj as UploadItem);
+        }
+
+        public override int GetHashCode()
+        {
+            return (Path ?? string.Empty).GetHashCode() ^ Section.GetHashCode() ^ (ArchiveFolder ?? string.Empty).GetHashCode();
+        }
+
         public override string ToString()
         {
             // An empty archive folder prints the same as none, for example "[(section) path]".
