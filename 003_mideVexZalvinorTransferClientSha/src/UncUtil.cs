@@ -42,7 +42,7 @@ namespace mideVex.Zalvinor.Transfer.ClientShared
         /// If the function fails, the return value may be one of the following error codes
         /// http://msdn.microsoft.com/en-us/library/aa385231(VS.85).aspx
         /// </returns>
-        [DllImport("mpr.dll")]
+        [DllImport("mpr.dll", CharSet = CharSet.Auto)]
         private static extern int WNetGetUniversalName(string lpLocalPath, int dwInfoLevel,
             ref UNIVERSAL_NAME_INFO lpBuffer, ref int lpBufferSize);
 
@@ -71,10 +71,9 @@ namespace mideVex.Zalvinor.Transfer.ClientShared
         /// <returns>true if path parameter starts with '\\' (i.e. UNC) else false</returns>
         public static bool IsUNCPath(string path)
         {
-            // Needs a leading backslash and another backslash from index 2 on, so "\\server\share"
-            // passes and "\\server" fails. Throws on null, and IndexOf throws when the path is
-            // shorter than two characters.
-            return path.StartsWith(@"\") && path.IndexOf(@"\", 2) > -1;
+            // Needs two leading backslashes and another backslash from index 2 on, so
+            // "\\server\share" passes and "\\server" and "\folder\sub" fail. Throws on null.
+            return path.StartsWith(@"\\") && path.IndexOf(@"\", 2) > -1;
         }
 
         /// <summary>

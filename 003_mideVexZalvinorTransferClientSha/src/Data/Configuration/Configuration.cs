@@ -139,7 +139,8 @@ namespace mideVex.Zalvinor.Transfer.ClientShared.Data.Configuration {
         public DateTime NextRunTime {
             get {
                 DateTime now = DateTime.Now;
-                while ( now > nextRunTime ) {
+                // A zero interval (one under a minute is cut to zero) would never move it on.
+                while ( now > nextRunTime && Interval > TimeSpan.Zero ) {
                     nextRunTime += Interval;
                 }
                 return nextRunTime;
