@@ -21,7 +21,7 @@ namespace mideVex.Zalvinor.Transfer.ClientShared.Communication
 
         private ClientEventHandler ClientRegisteredHandler;
         private ClientEventHandler ClientUnregisteredHandler;
-        private ClientEventHandler KeepAliveHandlerHandler;
+        private ClientEventHandler KeepAliveHandledHandler;
 
         public delegate void ClientEventHandler(Guid clientId);
 
@@ -36,8 +36,8 @@ namespace mideVex.Zalvinor.Transfer.ClientShared.Communication
         }
 
         public event ClientEventHandler KeepAliveHandled {
-            add { KeepAliveHandlerHandler += value; }
-            remove { KeepAliveHandlerHandler -= value; }
+            add { KeepAliveHandledHandler += value; }
+            remove { KeepAliveHandledHandler -= value; }
         }
 
         /// <summary>
@@ -151,8 +151,8 @@ namespace mideVex.Zalvinor.Transfer.ClientShared.Communication
                     clients[id] = value;
 
                     Task.Run(() => {
-                        if (KeepAliveHandlerHandler != null)
-                            KeepAliveHandlerHandler(id);
+                        if (KeepAliveHandledHandler != null)
+                            KeepAliveHandledHandler(id);
                     });
 
                     return true;

@@ -76,14 +76,14 @@ namespace mideVex.Zalvinor.Transfer.ClientShared.Data.Configuration {
         public SchedulerConfiguration()
         {
             Activated = false;
-            DateTime midnight = DateTime.Now;
-            // Despite the names, this is the minutes past the last half hour. Example: 10:47 gives
-            // 17, so the start becomes 10:30 plus 30 minutes, which is 11:00 (seconds are kept
-            // until the StartTime setter removes them).
-            int hoursSinceMidnight = midnight.Minute % 30;
+            DateTime now = DateTime.Now;
+            // The minutes past the last half hour. Example: 10:47 gives 17, so the start becomes
+            // 10:30 plus 30 minutes, which is 11:00 (seconds are kept until the StartTime setter
+            // removes them).
+            int minutesPastHalfHour = now.Minute % 30;
             // This goes through the setter, which also sets nextRunTime and moves the value into
             // the next 24 hours.
-            StartTime = midnight - TimeSpan.FromMinutes(hoursSinceMidnight) + TimeSpan.FromMinutes(30);
+            StartTime = now - TimeSpan.FromMinutes(minutesPastHalfHour) + TimeSpan.FromMinutes(30);
             nextRunTime = StartTime;
             Interval = TimeSpan.FromMinutes(15);
         }
