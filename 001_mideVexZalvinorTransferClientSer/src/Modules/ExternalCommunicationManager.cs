@@ -613,7 +613,7 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
                 {
                     do
                     {
-                    } while (uploadQueue.TryDequeue(out var foo));
+                    } while (uploadQueue.TryDequeue(out _));
                 }
 
                 this.uploadStatusManager.Status = ZalvinorStatus.SoftError;
@@ -826,7 +826,7 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
                 {
                     do
                     {
-                    } while (downloadQueue.TryDequeue(out var foo));
+                    } while (downloadQueue.TryDequeue(out _));
                 }
 
                 this.downloadStatusManager.Status = ZalvinorStatus.SoftError;

@@ -52,8 +52,8 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
                 do
                 {
                     comparand = publisher;
-                    ClientEventHandler value2 = (ClientEventHandler)Delegate.Combine(comparand, value);
-                    publisher = System.Threading.Interlocked.CompareExchange(ref this.configurationLockAcquired, value2, comparand);
+                    ClientEventHandler newHandler = (ClientEventHandler)Delegate.Combine(comparand, value);
+                    publisher = System.Threading.Interlocked.CompareExchange(ref this.configurationLockAcquired, newHandler, comparand);
                 }
                 while ((object)publisher != (object)comparand);
             }
@@ -66,8 +66,8 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
                 do
                 {
                     comparand = publisher;
-                    ClientEventHandler value2 = (ClientEventHandler)Delegate.Remove(comparand, value);
-                    publisher = System.Threading.Interlocked.CompareExchange(ref this.configurationLockAcquired, value2, comparand);
+                    ClientEventHandler newHandler = (ClientEventHandler)Delegate.Remove(comparand, value);
+                    publisher = System.Threading.Interlocked.CompareExchange(ref this.configurationLockAcquired, newHandler, comparand);
                 }
                 while ((object)publisher != (object)comparand);
             }
@@ -86,8 +86,8 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
                 do
                 {
                     comparand = publisher;
-                    ClientEventHandler value2 = (ClientEventHandler)Delegate.Combine(comparand, value);
-                    publisher = System.Threading.Interlocked.CompareExchange(ref this.configurationLockReleased, value2, comparand);
+                    ClientEventHandler newHandler = (ClientEventHandler)Delegate.Combine(comparand, value);
+                    publisher = System.Threading.Interlocked.CompareExchange(ref this.configurationLockReleased, newHandler, comparand);
                 }
                 while ((object)publisher != (object)comparand);
             }
@@ -99,8 +99,8 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
                 do
                 {
                     comparand = publisher;
-                    ClientEventHandler value2 = (ClientEventHandler)Delegate.Remove(comparand, value);
-                    publisher = System.Threading.Interlocked.CompareExchange(ref this.configurationLockReleased, value2, comparand);
+                    ClientEventHandler newHandler = (ClientEventHandler)Delegate.Remove(comparand, value);
+                    publisher = System.Threading.Interlocked.CompareExchange(ref this.configurationLockReleased, newHandler, comparand);
                 }
                 while ((object)publisher != (object)comparand);
             }
@@ -249,7 +249,7 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
             }
         }
 
-        // Provide method for client to initiate an upload internal test for internal test
+        // Provide method for client to initiate an upload now
         public bool UploadNow(Guid clientId)
         {
             lock (configurationLock)
@@ -268,7 +268,7 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
             }
         }
 
-        // Provide method for client to initiate an download now internal test for internal test
+        // Provide method for client to initiate a download now
         public bool DownloadNow(Guid clientId)
         {
             lock (configurationLock)

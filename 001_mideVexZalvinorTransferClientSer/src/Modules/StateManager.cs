@@ -243,8 +243,8 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
             {
                 try
                 {
-                    var currentContext = File.ReadAllText(configurationFilePath);
-                    configuration = Util.DataContractDeserialize<ConfigurationModel>(currentContext);
+                    var configurationText = File.ReadAllText(configurationFilePath);
+                    configuration = Util.DataContractDeserialize<ConfigurationModel>(configurationText);
                 }
                 catch (Exception exception)
                 {
@@ -286,8 +286,8 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
                     if (Configuration.Validate(out errorMessage))
                     {
                         Configuration.Version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-                        var currentContext = Util.DataContractSerialize(Configuration);
-                        File.WriteAllText(configurationFilePath, currentContext);
+                        var configurationText = Util.DataContractSerialize(Configuration);
+                        File.WriteAllText(configurationFilePath, configurationText);
                         // The start mode follows Activated: Automatic when activated, Manual
                         // otherwise. The service name used here must match the ServiceName set by
                         // the installer.

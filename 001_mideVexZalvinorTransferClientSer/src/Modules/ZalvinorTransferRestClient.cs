@@ -302,12 +302,12 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
         #region Helpers
 
         /// <summary>simple url validity test</summary>
-        /// <param name="downloadUrl">url to test</param>
+        /// <param name="url">url to test</param>
         /// <returns>whether url seems valid</returns>
-        private static bool IsValidUrl(string downloadUrl)
+        private static bool IsValidUrl(string url)
         {
             Uri result;
-            if (Uri.TryCreate(downloadUrl, UriKind.Absolute, out result))
+            if (Uri.TryCreate(url, UriKind.Absolute, out result))
             {
                 if (   result.Scheme.Equals("http", StringComparison.InvariantCultureIgnoreCase)
                     || result.Scheme.Equals("https", StringComparison.InvariantCultureIgnoreCase))
@@ -428,9 +428,9 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
 
         private static Tout JsonDeserialize<Tout>(string input)
         {
-            // UTF8Encoding.Unicode is the inherited Encoding.Unicode, so the text is handed over
-            // as UTF-16 bytes. The JSON serializer detects UTF-16 input as well as UTF-8.
-            using (MemoryStream deserializedStream = new MemoryStream(UTF8Encoding.Unicode.GetBytes(input)))
+            // The text is handed over as UTF-16 bytes. The JSON serializer detects UTF-16 input
+            // as well as UTF-8.
+            using (MemoryStream deserializedStream = new MemoryStream(Encoding.Unicode.GetBytes(input)))
             {
                 DataContractJsonSerializer deserializer = new DataContractJsonSerializer(typeof(Tout));
                 return (Tout)deserializer.ReadObject(deserializedStream);
@@ -449,7 +449,7 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules
             // MakeRequest always passes POST as the method.
             HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
             // Set values for the request back
-            webRequest.Method = method.ToString();
+            webRequest.Method = method;
 
             try
             {

@@ -18,9 +18,7 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules.Helpers
         {
             byte[] protectedData = ProtectedData.Protect(unprotectedData, additionalEntropy, DataProtectionScope.LocalMachine);
 
-            byte[] protectedData2 = ProtectedData.Protect(protectedData, additionalEntropy, DataProtectionScope.CurrentUser);
-
-            return protectedData2;
+            return ProtectedData.Protect(protectedData, additionalEntropy, DataProtectionScope.CurrentUser);
         }
 
         /// <summary>
@@ -29,11 +27,9 @@ namespace mideVex.Zalvinor.Transfer.ClientService.Modules.Helpers
         /// </summary>
         public byte[] Unprotect(byte[] protectedData)
         {
-            byte[] unprotectedData2 = ProtectedData.Unprotect(protectedData, additionalEntropy, DataProtectionScope.CurrentUser);
+            byte[] machineProtectedData = ProtectedData.Unprotect(protectedData, additionalEntropy, DataProtectionScope.CurrentUser);
 
-            byte[] unprotectedData = ProtectedData.Unprotect(unprotectedData2, additionalEntropy, DataProtectionScope.LocalMachine);
-
-            return unprotectedData;
+            return ProtectedData.Unprotect(machineProtectedData, additionalEntropy, DataProtectionScope.LocalMachine);
         }
 
         public byte[] ProtectString(string plainTextString)
