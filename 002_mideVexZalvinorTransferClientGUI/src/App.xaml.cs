@@ -286,13 +286,13 @@ namespace mideVex.Zalvinor.Transfer.ClientGUI
 					App app = Current as App;
 					if (app.StatusManager.Status != ZalvinorStatus.Configuring)
 					{
-						var _client = this.InternalCommunicationClient.Proxy;
+						var proxy = this.InternalCommunicationClient.Proxy;
 						if (this.InternalCommunicationClient.IsConnected)
 						{
 							var clientId = app.InternalCommunicationClient.ClientId;
 							if (app.InternalCommunicationClient.Proxy.AcquireConfigurationLock(clientId.Value))
 							{
-								bool authenticated = _client.IsAuthenticated();
+								bool authenticated = proxy.IsAuthenticated();
 								if (!authenticated)
 								{
 									AuthenticationWindow authenticationWindow = new AuthenticationWindow();
@@ -302,12 +302,9 @@ namespace mideVex.Zalvinor.Transfer.ClientGUI
 									bool? dialogResult = Current.MainWindow.ShowDialog();
 									// A false or null dialog result leaves authenticated false,
 									// which releases the lock below.
-									if (dialogResult.HasValue)
+									if (dialogResult == true)
 									{
-										if (dialogResult.GetValueOrDefault() && dialogResult.HasValue)
-										{
-											authenticated = true;
-										}
+										authenticated = true;
 									}
 								}
 
@@ -317,7 +314,7 @@ namespace mideVex.Zalvinor.Transfer.ClientGUI
 									ConfigurationViewModel configurationViewModel = new ConfigurationViewModel(InternalCommunicationClient);
 									configurationWindow.DataContext = configurationViewModel;
 									Current.MainWindow = configurationWindow;
-									configurationWindow.Closed += (s2, e2) =>
+									configurationWindow.Closed += (sender, args) =>
 									{
 										app.InternalCommunicationClient.Proxy.ReleaseConfigurationLock(clientId.Value);
 									};
@@ -373,16 +370,16 @@ namespace mideVex.Zalvinor.Transfer.ClientGUI
 				case "da":
 				case "en":
 					string resourceDictionaryLocation = basePath + "Localization." + twoLetterISOLanguageName + ".xaml";
-					ResourceDictionary resourceDictionary2 = new ResourceDictionary();
-					resourceDictionary2.Source = new System.Uri(resourceDictionaryLocation, System.UriKind.Relative);
-					dictionary.MergedDictionaries.Add(resourceDictionary2);
+					ResourceDictionary localizedResourceDictionary = new ResourceDictionary();
+					localizedResourceDictionary.Source = new System.Uri(resourceDictionaryLocation, System.UriKind.Relative);
+					dictionary.MergedDictionaries.Add(localizedResourceDictionary);
 					break;
 
 				default:
-					string resourceDictionaryLocation_Default = basePath + "Localization.xaml";
-					ResourceDictionary resourceDictionary2_Default = new ResourceDictionary();
-					resourceDictionary2_Default.Source = new System.Uri(resourceDictionaryLocation_Default, System.UriKind.Relative);
-					dictionary.MergedDictionaries.Add(resourceDictionary2_Default);
+					string neutralResourceDictionaryLocation = basePath + "Localization.xaml";
+					ResourceDictionary neutralResourceDictionary = new ResourceDictionary();
+					neutralResourceDictionary.Source = new System.Uri(neutralResourceDictionaryLocation, System.UriKind.Relative);
+					dictionary.MergedDictionaries.Add(neutralResourceDictionary);
 					break;
 			}
 		}

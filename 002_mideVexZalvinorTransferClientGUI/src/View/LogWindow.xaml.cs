@@ -59,36 +59,36 @@ namespace mideVex.Zalvinor.Transfer.ClientGUI.View
         /// Builds one paragraph for either log. A missing, empty or unreadable file yields a single
         /// bold message instead of entries, so the window never throws on a bad file.
         /// </summary>
-        private FlowDocument CreateLogDocument(string errorLogPath)
+        private FlowDocument CreateLogDocument(string logPath)
         {
             string[] logLines = null;
 
             string errorMessage = null;
             try
             {
-                if (File.Exists(errorLogPath))
+                if (File.Exists(logPath))
                 {
-                    logLines = ReadLogFile(errorLogPath);   // read with shared access - don't use ReadAllLines that will complain because the file is already open
+                    logLines = ReadLogFile(logPath);   // read with shared access - don't use ReadAllLines that will complain because the file is already open
 
                     if (logLines == null || logLines.Length == 0)
                     {
                         // Log file empty
                         string errorLogEmpty = this.Resources["Log_Message_FileEmpty"] as string;
-                        errorMessage = "***\n" + errorLogEmpty + "\n***\n" +  errorLogPath;
+                        errorMessage = "***\n" + errorLogEmpty + "\n***\n" +  logPath;
                     }
                 }
                 else
                 {
                     // Log file not available
                     string errorLogNotAvailable = this.Resources["Log_Message_FileNotAvailable"] as string;
-                    errorMessage = "***\n" + errorLogNotAvailable + "\n***\n" +  errorLogPath;
+                    errorMessage = "***\n" + errorLogNotAvailable + "\n***\n" +  logPath;
                 }
             }
             catch (Exception ex)
             {
                 // Error loading log file
-                string errorLogNotAvailable = this.Resources["Log_Message_ErrorloadingFile"] as string;
-                errorMessage = "***\n" + errorLogNotAvailable + "\n***\n" +  ex.ToString();
+                string errorLoadingLog = this.Resources["Log_Message_ErrorloadingFile"] as string;
+                errorMessage = "***\n" + errorLoadingLog + "\n***\n" +  ex.ToString();
             }
 
             Paragraph p = new Paragraph();
